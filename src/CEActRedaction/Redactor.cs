@@ -1081,6 +1081,8 @@ namespace CEActRedaction
                         {
                             height = Math.Min(height, 100d - top) / 100;
                             width = Math.Min(width, 100d - left) / 100;
+                            left /= 100;
+                            top /= 100;
                         }
 
                         region.AddRect(

@@ -82,6 +82,9 @@ namespace CEActRedaction.Engines
                     }
                     else
                     {
+                        // Unloaded so that a later call loads and licenses again instead of
+                        // finding this engine in place.
+                        UnloadEngine();
                         throw new RestartRequiredException(exc.Message);
                     }
                 }
