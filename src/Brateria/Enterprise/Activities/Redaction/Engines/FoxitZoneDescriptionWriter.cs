@@ -93,7 +93,10 @@ namespace Brateria.Enterprise.Activities.Redaction.Engines
                                 AdjustCoordinatesForRotation(desc.Line, page.GetRotation(), width, height, box,
                                     out var left, out var bottom, out var right, out var top);
 
-                                if (!TryCreatePageRectangle(left, bottom, right, top, width, height,
+                                // The rectangle is in unrotated page space, where a 90 or 270
+                                // page has its displayed sides swapped.
+                                var rotated = page.GetRotation() is foxit.common.Rotation.e_Rotation90 or foxit.common.Rotation.e_Rotation270;
+                                if (!TryCreatePageRectangle(left, bottom, right, top, rotated ? height : width, rotated ? width : height,
                                         out var rect))
                                     continue;
 
