@@ -1,0 +1,100 @@
+using Aspose.Pdf;
+using CEActRedaction.Settings;
+using CECommon;
+using CECommon.Structures;
+using PdfSharp.Pdf.IO;
+using Xunit;
+
+namespace CEActRedaction.Tests
+{
+    public class RedactorEndToEndTests : IDisposable
+    {
+        private readonly TestFolder _folder = new TestFolder();
+        private readonly List<ProgressMessage> _messages = new List<ProgressMessage>();
+
+        [Fact]
+        public void WholeDocumentRedactionWritesATaggedOutputWithBoxesAndMetadata()
+        {
+            var source = _folder.Pdf("contract.pdf", [(144, 72), (72, 144)]);
+            var document = TestProcess.Document(source, AbbyyRedactionTests.Zone(0, 0.1, 0.1, 0.5, 0.5));
+            document.UserFileName = "Contract.pdf";
+            var process = new TestProcess(document);
+
+            Assert.True(Execute(process, new RedactionSettings { ProducerAlt = "Archive", Resolution = 72 }));
+
+            var medium = document.Media[0];
+            Assert.Equal(_folder.File("contract_red.pdf"), medium.FileName);
+            Assert.Equal((source, source, 2), (medium.FileNameUnmodified, medium.FileNameUnredacted, medium.PageCount));
+            Assert.Equal((RecognitionExportTypes.SearchablePdfApplied, true, true), (medium.RecognitionExportType, medium.IsPdfRegenerated, medium.IsGenerated));
+            Assert.Equal([(2, 2)], process.Usage);
+            using (var output = new Document(medium.FileName))
+            {
+                Assert.True(output.IsPdfUaCompliant);
+                Assert.Equal(("Contract", "Archive"), (output.Info.Title, output.Info.Producer));
+                Assert.Equal([(144d, 72d), (72d, 144d)], output.Pages.Select(p => (p.MediaBox.Width, p.MediaBox.Height)));
+            }
+
+            var image = AbbyyRedactionTests.ReadImage(medium.FileName, out var page);
+            Assert.True(image.IsWhite(30, 20));
+            Assert.False(image.IsWhite(130, 60));
+            Assert.Contains("(5.1.2e) Tj", System.Text.Encoding.Latin1.GetString(page.Elements.GetDictionary("/Contents")!.Stream.UnfilteredValue));
+            Assert.Equal([source, medium.FileName], Directory.GetFiles(_folder.Path).Order(StringComparer.Ordinal));
+        }
+
+        [Fact]
+        public void SplitMergeRedactionKeepsPageOrderScrubsOcrAndMarksTheOutput()
+        {
+            var source = _folder.Pdf("scan.pdf", [(100, 100), (200, 100), (300, 100)]);
+            var document = TestProcess.Document(source, AbbyyRedactionTests.Zone(1, 0.1, 0.1, 0.3, 0.3));
+            var inside = new OcrWord { Left = 0.15, Top = 0.15, Width = 0.1, Height = 0.1, Text = "Jansen" };
+            var outside = new OcrWord { Left = 0.6, Top = 0.15, Width = 0.1, Height = 0.1, Text = "tenant" };
+            document.Media[0].OcrResults.Add(new OcrResult
+            {
+                Pages =
+                [
+                    new OcrPage { PageIndex = 0, Lines = [new OcrLine { PageIndex = 0, Text = "Jansen", Words = [CECommon.Helpers.ObjectCopier.Clone(inside)] }] },
+                    new OcrPage { PageIndex = 1, Lines = [new OcrLine { PageIndex = 1, Text = "Jansen tenant", Words = [inside, outside] }, new OcrLine { PageIndex = 1, Text = "Jansen", Words = [CECommon.Helpers.ObjectCopier.Clone(inside)] }] }
+                ]
+            });
+            var process = new TestProcess(document);
+
+            Assert.True(Execute(process, new RedactionSettings { FallbackTriggerPageLimit = 3, Resolution = 72 }));
+
+            var medium = document.Media[0];
+            Assert.Equal(_folder.File("scan_redfb.pdf"), medium.FileName);
+            Assert.Equal(RecognitionExportTypes.SearchablePdfApplied, medium.RecognitionExportType);
+            Assert.Equal([(3, 3)], process.Usage);
+            Assert.Equal([100d, 200d, 300d], PdfReader.Open(medium.FileName, PdfDocumentOpenMode.Import).Pages.Cast<PdfSharp.Pdf.PdfPage>().Select(p => p.MediaBox.Width));
+            var pages = medium.OcrResults[0].Pages;
+            Assert.Equal("Jansen", Assert.Single(pages[0].Lines).Text);
+            Assert.Equal("tenant", Assert.Single(pages[1].Lines).Text);
+            Assert.Contains(_messages, p => p.Message.Contains("fallback trigger hit for scan.pdf: page count 3 >= 3"));
+            Assert.Equal([source, medium.FileName], Directory.GetFiles(_folder.Path).Order(StringComparer.Ordinal));
+        }
+
+        [Fact]
+        public void DocumentThatFailsIsIgnoredOnlyWhenAllowedAndOthersExist()
+        {
+            var notes = _folder.File("notes.txt");
+            File.WriteAllText(notes, "not a pdf");
+            var good = _folder.Pdf("good.pdf", [(100, 100)]);
+            var process = new TestProcess(TestProcess.Document(notes), TestProcess.Document(good, AbbyyRedactionTests.Zone(0, 0.1, 0.1, 0.2, 0.2)));
+
+            var error = Assert.Throws<Exception>(() => Execute(process, new RedactionSettings()));
+            Assert.Equal("Redaction can only be applied to PDF input.", error.Message);
+
+            process.IgnoreErrorDocuments = true;
+            Assert.True(Execute(process, new RedactionSettings()));
+            Assert.Equal((DocumentState.DocumentStates.Ignored, "Redaction can only be applied to PDF input."), (process.Documents[0].DocumentState.State, process.Documents[0].DocumentState.Note));
+            Assert.Equal(_folder.File("good_red.pdf"), process.Documents[1].Media[0].FileName);
+
+            var alone = new TestProcess(TestProcess.Document(notes)) { IgnoreErrorDocuments = true };
+            Assert.Throws<Exception>(() => Execute(alone, new RedactionSettings()));
+        }
+
+        public void Dispose() => _folder.Dispose();
+
+        private bool Execute(TestProcess process, RedactionSettings settings)
+            => new Redactor(new SynchronousProgress(_messages), 5, CancellationToken.None).Execute(process, settings, null!);
+    }
+}
