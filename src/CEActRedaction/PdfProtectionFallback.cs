@@ -14,8 +14,7 @@ namespace CEActRedaction
             {
                 if (current is InvalidPasswordException
                     || current.Message.Contains("password", StringComparison.OrdinalIgnoreCase)
-                    || current.Message.Contains("encrypted", StringComparison.OrdinalIgnoreCase)
-                    || current.Message.Contains("protected", StringComparison.OrdinalIgnoreCase))
+                    || current.Message.Contains("encrypted", StringComparison.OrdinalIgnoreCase))
                 {
                     return true;
                 }

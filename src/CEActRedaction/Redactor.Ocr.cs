@@ -1,4 +1,3 @@
-using CECommon;
 using FREngine;
 
 namespace CEActRedaction

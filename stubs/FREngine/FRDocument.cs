@@ -48,7 +48,7 @@ namespace FREngine
 
         public void Export(string fileName, FileExportFormatEnum format, PDFExportParams exportParams)
         {
-            var document = new PdfDocument();
+            using var document = new PdfDocument();
             foreach (var page in Pages)
                 page.ExportTo(document, exportParams);
 

@@ -122,8 +122,8 @@ namespace PdfStubSupport
 
         private void Add(XElement scope, XName name, string value)
         {
-            var prefix = scope.GetPrefixOfNamespace(name.Namespace)
-                ?? _namespaces.FirstOrDefault(p => p.Value == name.NamespaceName).Key
+            var prefix = _namespaces.FirstOrDefault(p => p.Value == name.NamespaceName).Key
+                ?? scope.GetPrefixOfNamespace(name.Namespace)
                 ?? "ns" + _namespaces.Count;
             _namespaces.TryAdd(prefix, name.NamespaceName);
             Set(prefix + ":" + name.LocalName, value);
