@@ -173,6 +173,7 @@ namespace PdfStubSupport
         {
             PdfDate date => EncodeText("D:" + date.Value.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture)),
             PdfString value => EncodeText(value.Value),
+            PdfReference reference => ToPdf(reference.Value),
             _ => item.ToString() ?? "null"
         };
 
