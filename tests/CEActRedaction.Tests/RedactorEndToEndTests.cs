@@ -56,6 +56,7 @@ namespace CEActRedaction.Tests
                     new OcrPage { PageIndex = 1, Lines = [new OcrLine { PageIndex = 1, Text = "Jansen tenant", Words = [inside, outside] }, new OcrLine { PageIndex = 1, Text = "Jansen", Words = [CECommon.Helpers.ObjectCopier.Clone(inside)] }] }
                 ]
             });
+            document.Media[0].ValidationPages.Add(new ValidationPage { Index = 1, IsHighQualityExport = true });
             var process = new TestProcess(document);
 
             Assert.True(Execute(process, new RedactionSettings { FallbackTriggerPageLimit = 3, Resolution = 72 }));
@@ -64,7 +65,10 @@ namespace CEActRedaction.Tests
             Assert.Equal(_folder.File("scan_redfb.pdf"), medium.FileName);
             Assert.Equal(RecognitionExportTypes.SearchablePdfApplied, medium.RecognitionExportType);
             Assert.Equal([(3, 3)], process.Usage);
-            Assert.Equal([100d, 200d, 300d], PdfReader.Open(medium.FileName, PdfDocumentOpenMode.Import).Pages.Cast<PdfSharp.Pdf.PdfPage>().Select(p => p.MediaBox.Width));
+            var outputPages = PdfReader.Open(medium.FileName, PdfDocumentOpenMode.Import).Pages.Cast<PdfSharp.Pdf.PdfPage>().ToList();
+            Assert.Equal([100d, 200d, 300d], outputPages.Select(p => p.MediaBox.Width));
+            Assert.Equal([100, 833, 300], outputPages.Select(p => p.Resources.Elements.GetDictionary("/XObject")!.Elements.GetDictionary("/Im0")!.Elements.GetInteger("/Width")));
+            Assert.Contains(_messages, p => p.Message == "Applying ABBYY split redaction without PDF/UA in high quality: page 2");
             var pages = medium.OcrResults[0].Pages;
             Assert.Equal("Jansen", Assert.Single(pages[0].Lines).Text);
             Assert.Equal("tenant", Assert.Single(pages[1].Lines).Text);
