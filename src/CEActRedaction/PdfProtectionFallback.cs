@@ -49,18 +49,6 @@ namespace CEActRedaction
             return copyFile;
         }
 
-        internal static void TryDelete(string fileName)
-        {
-            try
-            {
-                if (File.Exists(fileName))
-                {
-                    File.Delete(fileName);
-                }
-            }
-            catch
-            {
-            }
-        }
+        internal static void TryDelete(string fileName) => Redactor.TryDeleteFile(fileName);
     }
 }

@@ -2325,7 +2325,7 @@ namespace CEActRedaction
             TryDeleteFile(normalizedSourceFileName);
         }
 
-        private static void TryDeleteFile(string fileName)
+        internal static void TryDeleteFile(string fileName)
         {
             try
             {

@@ -201,15 +201,7 @@ namespace Aspose.Pdf.Annotations
 
         public void Clear() => _page.Elements.Remove("/Annots");
 
-        public void Delete(Annotation annotation)
-        {
-            var annots = Annots;
-            for (var i = annots?.Elements.Count - 1 ?? -1; i >= 0; i--)
-            {
-                if (ReferenceEquals(annots!.Elements.GetDictionary(i), annotation.Dictionary))
-                    annots.Elements.RemoveAt(i);
-            }
-        }
+        public void Delete(Annotation annotation) => PdfArrays.RemoveDictionary(Annots, annotation.Dictionary);
 
         /// <summary>
         /// Widgets of signature fields come as Forms.SignatureField.

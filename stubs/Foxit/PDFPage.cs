@@ -95,12 +95,7 @@ namespace foxit.pdf
         public bool FlattenAnnot(Annot annot)
         {
             var appearance = annot.Dictionary.Elements.GetDictionary("/AP")?.Elements.GetDictionary("/N");
-            var annots = _page.Elements.GetArray("/Annots");
-            for (var i = annots?.Elements.Count - 1 ?? -1; i >= 0; i--)
-            {
-                if (ReferenceEquals(annots!.Elements.GetDictionary(i), annot.Dictionary))
-                    annots.Elements.RemoveAt(i);
-            }
+            PdfArrays.RemoveDictionary(_page.Elements.GetArray("/Annots"), annot.Dictionary);
 
             if (appearance == null)
                 return false;
@@ -164,17 +159,12 @@ namespace foxit.pdf
 
                 content.Append(operation.Operator is "BDC" ? ContentParser.Serialize(operation) : operation.Raw).Append('\n');
                 foreach (var graphicsObject in ends.GetValueOrDefault(operation) ?? new List<GraphicsObject>())
-                    content.Append(string.Concat(graphicsObject.MarkedContent.Items.Where(p => p.IsAdded).Select(_ => "EMC\n")));
+                    content.Append(EndAddedItems(graphicsObject));
             }
 
             content.Append("Q\n");
             foreach (var graphicsObject in _objects.Where(p => p.Operations.Count == 0))
-            {
-                var items = graphicsObject.MarkedContent.Items;
-                content.Append(string.Concat(items.Select(p => p.Tag + " " + ContentParser.Serialize(p.Properties?.Entries) + " BDC ")))
-                    .Append(graphicsObject.Write(this))
-                    .Append(string.Concat(items.Select(_ => " EMC"))).Append('\n');
-            }
+                content.Append(BeginAddedItems(graphicsObject)).Append(graphicsObject.Write(this)).Append(' ').Append(EndAddedItems(graphicsObject)).Append('\n');
 
             ContentParser.WriteContent(_page, content.ToString());
             return true;
@@ -223,7 +213,10 @@ namespace foxit.pdf
 
         private static string BeginAddedItems(GraphicsObject graphicsObject)
             => string.Concat(graphicsObject.MarkedContent.Items.Where(p => p.IsAdded)
-                .Select(p => p.Tag + " " + ContentParser.Serialize(p.Properties?.Entries) + " BDC\n"));
+                .Select(p => p.Tag + " " + ContentParser.Serialize(p.Properties?.Entries) + " BDC "));
+
+        private static string EndAddedItems(GraphicsObject graphicsObject)
+            => string.Concat(graphicsObject.MarkedContent.Items.Where(p => p.IsAdded).Select(_ => "EMC "));
 
         private static void Add(Dictionary<ContentOperation, List<GraphicsObject>> map, ContentOperation operation, GraphicsObject graphicsObject)
         {

@@ -193,6 +193,21 @@ namespace PdfStubSupport
         }
     }
 
+    internal static class PdfArrays
+    {
+        /// <summary>
+        /// Removes every entry of the array that is, or refers to, the dictionary.
+        /// </summary>
+        public static void RemoveDictionary(PdfArray? array, PdfDictionary dictionary)
+        {
+            for (var i = array?.Elements.Count - 1 ?? -1; i >= 0; i--)
+            {
+                if (ReferenceEquals(array!.Elements.GetDictionary(i), dictionary))
+                    array.Elements.RemoveAt(i);
+            }
+        }
+    }
+
     internal sealed record PdfNameToken(string Name)
     {
         public override string ToString() => Name;
