@@ -77,6 +77,26 @@ namespace CEActRedaction.Tests
         }
 
         [Fact]
+        public void RotatedPageIsRedactedAsItIsShown()
+        {
+            // The left half of the unrotated page is black; shown turned by 90°, that is the top half.
+            var source = _folder.Pdf("rotated.pdf", [(595, 842)], "1 g", "0 g 0 0 297.5 842 re f", p => p.Pages[0].Rotate = 90);
+            var document = TestProcess.Document(source, AbbyyRedactionTests.Zone(0, 0.1, 0.1, 0.3, 0.3));
+
+            Assert.True(Execute(new TestProcess(document), new RedactionSettings { Resolution = 72 }));
+
+            var image = AbbyyRedactionTests.ReadImage(document.Media[0].FileName, out var page);
+            Assert.Equal((842, 595), (image.Width, image.Height));
+            Assert.Equal((842d, 595d), page.Rotate % 180 == 0 ? (page.MediaBox.Width, page.MediaBox.Height) : (page.MediaBox.Height, page.MediaBox.Width));
+            Assert.True(image.IsWhite(210, 150));
+            Assert.False(image.IsWhite(600, 150));
+            Assert.True(image.IsWhite(600, 450));
+            var text = System.Text.RegularExpressions.Regex.Match(System.Text.Encoding.Latin1.GetString(page.Elements.GetDictionary("/Contents")!.Stream.UnfilteredValue), @"1 0 0 1 ([\d.]+) ([\d.]+) Tm \(5.1.2e\)");
+            Assert.InRange(double.Parse(text.Groups[1].Value), 84.2, 90);
+            Assert.InRange(double.Parse(text.Groups[2].Value), 520, 535.5);
+        }
+
+        [Fact]
         public void DocumentThatFailsIsIgnoredOnlyWhenAllowedAndOthersExist()
         {
             var notes = _folder.File("notes.txt");
