@@ -1,6 +1,5 @@
 // Stand-in for ABBYY FineReader Engine (stubs/FREngine): the engine, its parameter objects and
-// the image editing objects. There is no OCR here: recognition checks its languages and finds no
-// text.
+// the image editing objects.
 namespace FREngine
 {
     public interface IEngine

@@ -1,13 +1,17 @@
 // Stand-in for ABBYY FineReader Engine (stubs/FREngine): a document of page images. PDF pages are
 // rendered with PDFium (Docnet.Core) at 300 dpi, TIFF pages are read with LibTiff.NET at their
-// stored resolution, and Export writes the page images into a PDF with PDFsharp.
+// stored resolution, text is recognized with RapidOcrNet, and Export writes the page images with
+// the recognized text over them into a PDF with PDFsharp.
 using System.IO.Compression;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using BitMiracle.LibTiff.Classic;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using PdfStubSupport;
+using RapidOcrNet;
+using SkiaSharp;
 
 namespace FREngine
 {
@@ -38,19 +42,23 @@ namespace FREngine
         }
 
         /// <summary>
-        /// Checks the recognition languages. No text is found: this stand-in has no OCR.
+        /// Checks the recognition languages, then reads the lines of text on each page image as
+        /// it is now, after any painting.
         /// </summary>
         public void Recognize(PageProcessingParams pageProcessingParams)
         {
             if (pageProcessingParams.RecognizerParams.TextLanguage == null)
                 throw new InvalidOperationException("No recognition language is set.");
+
+            foreach (var page in Pages)
+                page.Recognize();
         }
 
         public void Export(string fileName, FileExportFormatEnum format, PDFExportParams exportParams)
         {
             using var document = new PdfDocument();
-            foreach (var page in Pages)
-                page.ExportTo(document, exportParams);
+            var font = new Lazy<PdfDictionary>(() => HelveticaFont(document));
+            var pages = Pages.Select(p => p.ExportTo(document, exportParams, font)).ToList();
 
             var xmp = new XmpPacket();
             if (exportParams.PDFFeatures.EnablePDFUACompliance)
@@ -61,8 +69,8 @@ namespace FREngine
                 catalog.Elements["/MarkInfo"] = markInfo;
                 var structTreeRoot = new PdfDictionary(document);
                 structTreeRoot.Elements["/Type"] = new PdfName("/StructTreeRoot");
-                structTreeRoot.Elements["/K"] = new PdfArray(document);
                 document.Internals.AddObject(structTreeRoot);
+                AddParagraphElements(document, structTreeRoot, pages);
                 catalog.Elements["/StructTreeRoot"] = structTreeRoot.Reference;
                 var viewerPreferences = new PdfDictionary(document);
                 viewerPreferences.Elements["/DisplayDocTitle"] = new PdfBoolean(true);
@@ -76,6 +84,60 @@ namespace FREngine
         }
 
         public void Close() => Pages.Clear();
+
+        private static PdfDictionary HelveticaFont(PdfDocument document)
+        {
+            var font = new PdfDictionary(document);
+            font.Elements["/Type"] = new PdfName("/Font");
+            font.Elements["/Subtype"] = new PdfName("/Type1");
+            font.Elements["/BaseFont"] = new PdfName("/Helvetica");
+            font.Elements["/Encoding"] = new PdfName("/WinAnsiEncoding");
+            document.Internals.AddObject(font);
+            return font;
+        }
+
+        /// <summary>
+        /// A Document element holding a P element for each line of text, in page order, and the
+        /// parent tree that leads from each page's marked content back to them.
+        /// </summary>
+        private static void AddParagraphElements(PdfDocument document, PdfDictionary structTreeRoot, List<(PdfPage Page, int LineCount)> pages)
+        {
+            var root = new PdfDictionary(document);
+            root.Elements["/Type"] = new PdfName("/StructElem");
+            root.Elements["/S"] = new PdfName("/Document");
+            root.Elements["/P"] = structTreeRoot.Reference;
+            document.Internals.AddObject(root);
+            var kids = new PdfArray(document);
+            var numbers = new PdfArray(document);
+            for (var index = 0; index < pages.Count; index++)
+            {
+                var (page, lineCount) = pages[index];
+                var parents = new PdfArray(document);
+                for (var mcid = 0; mcid < lineCount; mcid++)
+                {
+                    var element = new PdfDictionary(document);
+                    element.Elements["/Type"] = new PdfName("/StructElem");
+                    element.Elements["/S"] = new PdfName("/P");
+                    element.Elements["/P"] = root.Reference;
+                    element.Elements["/Pg"] = page.Reference;
+                    element.Elements["/K"] = new PdfInteger(mcid);
+                    document.Internals.AddObject(element);
+                    kids.Elements.Add(element.Reference);
+                    parents.Elements.Add(element.Reference);
+                }
+
+                page.Elements["/StructParents"] = new PdfInteger(index);
+                numbers.Elements.Add(new PdfInteger(index));
+                numbers.Elements.Add(parents);
+            }
+
+            var parentTree = new PdfDictionary(document);
+            parentTree.Elements["/Nums"] = numbers;
+            root.Elements["/K"] = kids;
+            structTreeRoot.Elements["/K"] = root.Reference;
+            structTreeRoot.Elements["/ParentTree"] = parentTree;
+            structTreeRoot.Elements["/ParentTreeNextKey"] = new PdfInteger(pages.Count);
+        }
 
         private void AddPdf(string fileName)
         {
@@ -130,8 +192,23 @@ namespace FREngine
 
     public class FRPage : IFRPage
     {
+        private static readonly Lazy<RapidOcr> Recognizer = new(() =>
+        {
+            var models = RapidOcrModelSet.PPOCRv5Latin;
+            var recognizer = new RapidOcr();
+            recognizer.InitModels(models with
+            {
+                DetModelPath = Path.Combine(AppContext.BaseDirectory, models.DetModelPath),
+                ClsModelPath = Path.Combine(AppContext.BaseDirectory, models.ClsModelPath),
+                RecModelPath = Path.Combine(AppContext.BaseDirectory, models.RecModelPath),
+                KeysPath = Path.Combine(AppContext.BaseDirectory, models.KeysPath)
+            });
+            return recognizer;
+        });
+
         private readonly double _widthPoints;
         private readonly double _heightPoints;
+        private List<(string Text, double Left, double Top, double Right, double Bottom)> _lines = new();
 
         internal FRPage(PageImage image, double widthPoints, double heightPoints)
         {
@@ -150,10 +227,38 @@ namespace FREngine
         }
 
         /// <summary>
-        /// One page at the source page size, its image in the colour mode asked for and at the
-        /// asked resolution when that is lower than the image's.
+        /// Keeps each line of text found on the page image, its box as fractions of the image.
         /// </summary>
-        internal void ExportTo(PdfDocument document, PDFExportParams exportParams)
+        internal void Recognize()
+        {
+            var image = ImageDocument.BlackWhiteImage;
+            var rgba = new byte[image.Width * image.Height * 4];
+            for (int i = 0, j = 0; i < image.Rgb.Length; i += 3, j += 4)
+            {
+                rgba[j] = image.Rgb[i];
+                rgba[j + 1] = image.Rgb[i + 1];
+                rgba[j + 2] = image.Rgb[i + 2];
+                rgba[j + 3] = 255;
+            }
+
+            using var bitmap = new SKBitmap(new SKImageInfo(image.Width, image.Height, SKColorType.Rgba8888, SKAlphaType.Opaque));
+            Marshal.Copy(rgba, 0, bitmap.GetPixels(), rgba.Length);
+            OcrResult result;
+            lock (Recognizer)
+                result = Recognizer.Value.Detect(bitmap, RapidOcrOptions.Default);
+
+            _lines = result.TextBlocks.Where(p => !string.IsNullOrWhiteSpace(p.Text)).Select(p => (p.Text.Trim(),
+                p.BoxPoints.Min(q => q.X) / (double)image.Width, p.BoxPoints.Min(q => q.Y) / (double)image.Height,
+                p.BoxPoints.Max(q => q.X) / (double)image.Width, p.BoxPoints.Max(q => q.Y) / (double)image.Height)).ToList();
+        }
+
+        /// <summary>
+        /// One page at the source page size, its image in the colour mode asked for and at the
+        /// asked resolution when that is lower than the image's, and each recognized line over
+        /// its place as invisible Helvetica text that fills the line's box. With PDF/UA each line
+        /// is marked content with its own MCID, counted from 0 on each page.
+        /// </summary>
+        internal (PdfPage Page, int LineCount) ExportTo(PdfDocument document, PDFExportParams exportParams, Lazy<PdfDictionary> font)
         {
             var image = ImageDocument.BlackWhiteImage;
             var resolution = Math.Min(image.XResolution, image.YResolution);
@@ -189,9 +294,30 @@ namespace FREngine
             var xObjects = new PdfDictionary(document);
             xObjects.Elements["/Im0"] = xObject.Reference;
             page.Resources.Elements["/XObject"] = xObjects;
-            var artifact = exportParams.PDFFeatures.EnablePDFUACompliance;
-            ContentParser.WriteContent(page, FormattableString.Invariant(
-                $"{(artifact ? "/Artifact BMC " : string.Empty)}q {_widthPoints:0.###} 0 0 {_heightPoints:0.###} 0 0 cm /Im0 Do Q{(artifact ? " EMC" : string.Empty)}"));
+            var tagged = exportParams.PDFFeatures.EnablePDFUACompliance;
+            var content = new StringBuilder(FormattableString.Invariant(
+                $"{(tagged ? "/Artifact BMC " : string.Empty)}q {_widthPoints:0.###} 0 0 {_heightPoints:0.###} 0 0 cm /Im0 Do Q{(tagged ? " EMC" : string.Empty)}"));
+            if (_lines.Count > 0)
+            {
+                var fonts = new PdfDictionary(document);
+                fonts.Elements["/F1"] = font.Value.Reference;
+                page.Resources.Elements["/Font"] = fonts;
+            }
+
+            for (var mcid = 0; mcid < _lines.Count; mcid++)
+            {
+                var (text, left, top, right, bottom) = _lines[mcid];
+                var codes = Encoding.Latin1.GetBytes(text);
+                // Helvetica reaches from 0.207 below the baseline to 0.718 above it.
+                var size = (bottom - top) * _heightPoints / 0.925;
+                var naturalWidth = codes.Sum(StandardFonts.HelveticaWidth) * size / 1000;
+                var scale = naturalWidth > 0 ? (right - left) * _widthPoints / naturalWidth * 100 : 100;
+                content.Append(FormattableString.Invariant(
+                    $"\n{(tagged ? $"/P <</MCID {mcid}>> BDC " : string.Empty)}BT 3 Tr /F1 {size:0.###} Tf {scale:0.###} Tz 1 0 0 1 {left * _widthPoints:0.###} {(1 - bottom) * _heightPoints + 0.207 * size:0.###} Tm {ContentParser.Serialize(codes)} Tj ET{(tagged ? " EMC" : string.Empty)}"));
+            }
+
+            ContentParser.WriteContent(page, content.ToString());
+            return (page, _lines.Count);
         }
     }
 

@@ -41,24 +41,9 @@ namespace foxit.common
             e_StdIDHelvetica = 8
         }
 
-        /// <summary>
-        /// Helvetica advance widths, in thousandths of the font size, for the codes 32 to 126.
-        /// </summary>
-        internal static readonly int[] HelveticaWidths =
-        {
-            278, 278, 355, 556, 556, 889, 667, 191, 333, 333, 389, 584, 278, 333, 278, 278,
-            556, 556, 556, 556, 556, 556, 556, 556, 556, 556, 278, 278, 584, 584, 584, 556,
-            1015, 667, 667, 722, 722, 667, 611, 778, 722, 278, 500, 667, 556, 833, 722, 778,
-            667, 778, 722, 667, 611, 722, 667, 944, 667, 667, 611, 278, 278, 278, 469, 556,
-            333, 556, 556, 500, 556, 556, 278, 556, 556, 222, 222, 500, 222, 833, 556, 556,
-            556, 556, 333, 500, 278, 556, 500, 722, 500, 500, 500, 334, 260, 334, 584
-        };
-
         public Font(StandardID id) => Id = id;
 
         internal StandardID Id { get; }
-
-        internal static double HelveticaWidth(byte code) => code is >= 32 and <= 126 ? HelveticaWidths[code - 32] : 556;
     }
 
     public class WStringArray

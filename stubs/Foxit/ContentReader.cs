@@ -257,7 +257,7 @@ namespace foxit.pdf
             var index = code - _firstChar;
             return _widths != null && index >= 0 && index < _widths.Elements.Count
                 ? _widths.Elements.GetReal(index)
-                : common.Font.HelveticaWidth(code);
+                : StandardFonts.HelveticaWidth(code);
         }
     }
 }

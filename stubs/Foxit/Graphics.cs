@@ -134,7 +134,7 @@ namespace foxit.pdf.graphics
             if (Operations.Count > 0)
                 return base.GetRect();
 
-            var width = _codes.Sum(common.Font.HelveticaWidth) * _fontSize / 1000d;
+            var width = _codes.Sum(StandardFonts.HelveticaWidth) * _fontSize / 1000d;
             var (left, bottom, right, top) = Matrix.Bounds(0, -0.207 * _fontSize, width, 0.718 * _fontSize);
             return new RectF((float)left, (float)bottom, (float)right, (float)top);
         }

@@ -42,6 +42,33 @@ namespace CEActRedaction.Tests
         }
 
         [Fact]
+        public void WholeDocumentTextLayerLeavesOutTheZonesAndTheirDescriptionsGoToTheNearestTaggedText()
+        {
+            string[] lines = ["Patient file page 1", "Name: Johanna Vermeulen", "Address: Kerkstraat 12, Utrecht", "Diagnosis: nothing remarkable"];
+            var source = _folder.RawPdf("patient.pdf", string.Empty, "<</Type/Catalog/Pages 2 0 R>>", "<</Type/Pages/Kids[3 0 R]/Count 1>>",
+                "<</Type/Page/Parent 2 0 R/MediaBox[0 0 595 842]/Contents 4 0 R/Resources<</Font<</F1<</Type/Font/Subtype/Type1/BaseFont/Helvetica>>>>>>>>",
+                TestFolder.Stream(string.Empty, string.Concat(lines.Select((p, i) => $"BT /F1 24 Tf 72 {740 - 50 * i} Td ({p}) Tj ET\n"))));
+            var document = TestProcess.Document(source, AbbyyRedactionTests.Zone(0, 0.245, 0.155, 0.38, 0.038), AbbyyRedactionTests.Zone(0, 0.285, 0.215, 0.43, 0.037));
+
+            Assert.True(Execute(new TestProcess(document), new RedactionSettings { RefusalGroundPrefix = "Art." }));
+
+            using (var reader = Docnet.Core.DocLib.Instance.GetDocReader(document.Media[0].FileName, new Docnet.Core.Models.PageDimensions(1)))
+            using (var page = reader.GetPageReader(0))
+            {
+                var text = page.GetText();
+                Assert.Contains("Patient file page 1", text);
+                Assert.Contains("Diagnosis: nothing remarkable", text);
+                Assert.DoesNotContain("Johanna", text);
+                Assert.DoesNotContain("Kerkstraat", text);
+            }
+
+            var content = System.Text.Encoding.Latin1.GetString(PdfReader.Open(document.Media[0].FileName, PdfDocumentOpenMode.Import).Pages[0].Elements.GetDictionary("/Contents")!.Stream.UnfilteredValue);
+            var alternates = System.Text.RegularExpressions.Regex.Matches(content, @"/MCID (\d+) /Alt <([0-9A-F]+)>")
+                .Select(p => (p.Groups[1].Value, System.Text.Encoding.Latin1.GetString(Convert.FromHexString(p.Groups[2].Value))));
+            Assert.Equal([("1", "Name: Art. 5.1.2e"), ("2", "Address: Art. 5.1.2e")], alternates);
+        }
+
+        [Fact]
         public void SplitMergeRedactionKeepsPageOrderScrubsOcrAndMarksTheOutput()
         {
             var source = _folder.Pdf("scan.pdf", [(100, 100), (200, 100), (300, 100)]);
