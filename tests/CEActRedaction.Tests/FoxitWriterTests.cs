@@ -146,7 +146,7 @@ namespace CEActRedaction.Tests
         private static RemovalZone Zone(double left, double top, double width, double height, string text)
             => new RemovalZone { Line = AbbyyRedactionTests.Zone(0, left, top, width, height, text) };
 
-        private static string Content(string file, out PdfPage page)
+        internal static string Content(string file, out PdfPage page)
         {
             page = PdfReader.Open(file, PdfDocumentOpenMode.Import).Pages[0];
             return Encoding.Latin1.GetString(page.Elements.GetDictionary("/Contents")!.Stream.UnfilteredValue);

@@ -34,10 +34,10 @@ namespace CEActRedaction.Tests
                 Assert.Equal([(144d, 72d), (72d, 144d)], output.Pages.Select(p => (p.MediaBox.Width, p.MediaBox.Height)));
             }
 
-            var image = AbbyyRedactionTests.ReadImage(medium.FileName, out var page);
+            var image = AbbyyRedactionTests.ReadImage(medium.FileName, out _);
             Assert.True(image.IsWhite(30, 20));
             Assert.False(image.IsWhite(130, 60));
-            Assert.Contains("(5.1.2e) Tj", System.Text.Encoding.Latin1.GetString(page.Elements.GetDictionary("/Contents")!.Stream.UnfilteredValue));
+            Assert.Contains("(5.1.2e) Tj", FoxitWriterTests.Content(medium.FileName, out _));
             Assert.Equal([source, medium.FileName], Directory.GetFiles(_folder.Path).Order(StringComparer.Ordinal));
         }
 
@@ -62,7 +62,7 @@ namespace CEActRedaction.Tests
                 Assert.DoesNotContain("Kerkstraat", text);
             }
 
-            var content = System.Text.Encoding.Latin1.GetString(PdfReader.Open(document.Media[0].FileName, PdfDocumentOpenMode.Import).Pages[0].Elements.GetDictionary("/Contents")!.Stream.UnfilteredValue);
+            var content = FoxitWriterTests.Content(document.Media[0].FileName, out _);
             var alternates = System.Text.RegularExpressions.Regex.Matches(content, @"/MCID (\d+) /Alt <([0-9A-F]+)>")
                 .Select(p => (p.Groups[1].Value, System.Text.Encoding.Latin1.GetString(Convert.FromHexString(p.Groups[2].Value))));
             Assert.Equal([("1", "Name: Art. 5.1.2e"), ("2", "Address: Art. 5.1.2e")], alternates);
@@ -118,7 +118,7 @@ namespace CEActRedaction.Tests
             Assert.True(image.IsWhite(210, 150));
             Assert.False(image.IsWhite(600, 150));
             Assert.True(image.IsWhite(600, 450));
-            var text = System.Text.RegularExpressions.Regex.Match(System.Text.Encoding.Latin1.GetString(page.Elements.GetDictionary("/Contents")!.Stream.UnfilteredValue), @"1 0 0 1 ([\d.]+) ([\d.]+) Tm \(5.1.2e\)");
+            var text = System.Text.RegularExpressions.Regex.Match(FoxitWriterTests.Content(document.Media[0].FileName, out _), @"1 0 0 1 ([\d.]+) ([\d.]+) Tm \(5.1.2e\)");
             Assert.InRange(double.Parse(text.Groups[1].Value), 84.2, 90);
             Assert.InRange(double.Parse(text.Groups[2].Value), 520, 535.5);
         }
