@@ -308,12 +308,11 @@ namespace FREngine
             {
                 var (text, left, top, right, bottom) = _lines[mcid];
                 var codes = Encoding.Latin1.GetBytes(text);
-                // Helvetica reaches from 0.207 below the baseline to 0.718 above it.
-                var size = (bottom - top) * _heightPoints / 0.925;
+                var size = (bottom - top) * _heightPoints * 1000 / (StandardFonts.HelveticaAscent - StandardFonts.HelveticaDescent);
                 var naturalWidth = codes.Sum(StandardFonts.HelveticaWidth) * size / 1000;
                 var scale = naturalWidth > 0 ? (right - left) * _widthPoints / naturalWidth * 100 : 100;
                 content.Append(FormattableString.Invariant(
-                    $"\n{(tagged ? $"/P <</MCID {mcid}>> BDC " : string.Empty)}BT 3 Tr /F1 {size:0.###} Tf {scale:0.###} Tz 1 0 0 1 {left * _widthPoints:0.###} {(1 - bottom) * _heightPoints + 0.207 * size:0.###} Tm {ContentParser.Serialize(codes)} Tj ET{(tagged ? " EMC" : string.Empty)}"));
+                    $"\n{(tagged ? $"/P <</MCID {mcid}>> BDC " : string.Empty)}BT 3 Tr /F1 {size:0.###} Tf {scale:0.###} Tz 1 0 0 1 {left * _widthPoints:0.###} {(1 - bottom) * _heightPoints - StandardFonts.HelveticaDescent / 1000 * size:0.###} Tm {ContentParser.Serialize(codes)} Tj ET{(tagged ? " EMC" : string.Empty)}"));
             }
 
             ContentParser.WriteContent(page, content.ToString());

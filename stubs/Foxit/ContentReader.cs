@@ -226,7 +226,7 @@ namespace foxit.pdf
     /// </summary>
     internal sealed class FontMetrics
     {
-        public static readonly FontMetrics Helvetica = new(null, 0, 718, -207);
+        public static readonly FontMetrics Helvetica = new(null, 0, StandardFonts.HelveticaAscent, StandardFonts.HelveticaDescent);
 
         private readonly PdfArray? _widths;
         private readonly int _firstChar;

@@ -135,7 +135,7 @@ namespace foxit.pdf.graphics
                 return base.GetRect();
 
             var width = _codes.Sum(StandardFonts.HelveticaWidth) * _fontSize / 1000d;
-            var (left, bottom, right, top) = Matrix.Bounds(0, -0.207 * _fontSize, width, 0.718 * _fontSize);
+            var (left, bottom, right, top) = Matrix.Bounds(0, StandardFonts.HelveticaDescent / 1000 * _fontSize, width, StandardFonts.HelveticaAscent / 1000 * _fontSize);
             return new RectF((float)left, (float)bottom, (float)right, (float)top);
         }
 

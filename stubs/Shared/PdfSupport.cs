@@ -509,6 +509,13 @@ namespace PdfStubSupport
     internal static class StandardFonts
     {
         /// <summary>
+        /// How far Helvetica reaches above and below the baseline, in thousandths of the font size.
+        /// </summary>
+        public const double HelveticaAscent = 718;
+
+        public const double HelveticaDescent = -207;
+
+        /// <summary>
         /// Helvetica advance widths, in thousandths of the font size, for the codes 32 to 126.
         /// </summary>
         private static readonly int[] HelveticaWidths =
