@@ -34,7 +34,7 @@ namespace foxit.common
         }
     }
 
-    public class Font
+    public class Font : IDisposable
     {
         public enum StandardID
         {
@@ -44,6 +44,10 @@ namespace foxit.common
         public Font(StandardID id) => Id = id;
 
         internal StandardID Id { get; }
+
+        public void Dispose()
+        {
+        }
     }
 
     public class WStringArray

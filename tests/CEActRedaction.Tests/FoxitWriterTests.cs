@@ -50,9 +50,14 @@ namespace CEActRedaction.Tests
         [InlineData(90)]
         [InlineData(180)]
         [InlineData(270)]
-        public void BoxesLandOnTheZoneAsThePageIsShown(int rotation)
+        [InlineData(90, 100)]
+        public void BoxesLandOnTheZoneAsThePageIsShown(int rotation, int boxOrigin = 0)
         {
-            var file = _folder.Pdf("rotated.pdf", [(200, 100)], "1 g", change: p => p.Pages[0].Elements.SetInteger("/Rotate", rotation));
+            var file = _folder.Pdf("rotated.pdf", [(200, 100)], "1 g", change: p =>
+            {
+                p.Pages[0].Elements.SetInteger("/Rotate", rotation);
+                p.Pages[0].MediaBox = new PdfRectangle(new PdfSharp.Drawing.XPoint(boxOrigin, boxOrigin), new PdfSharp.Drawing.XPoint(boxOrigin + 200, boxOrigin + 100));
+            });
             var settings = new RedactionSettings { FillColor = RedactionZoneColor.Red, BorderColor = RedactionZoneColor.None };
 
             new FoxitZoneDescriptionWriter(settings).Write(file, [Zone(0.1, 0.2, 0.3, 0.3, "5.1.2e")]);

@@ -97,7 +97,7 @@ namespace Brateria.Enterprise.Activities.Redaction.Engines
                                 // page has its displayed sides swapped.
                                 var rotated = page.GetRotation() is foxit.common.Rotation.e_Rotation90 or foxit.common.Rotation.e_Rotation270;
                                 if (!TryCreatePageRectangle(left, bottom, right, top, rotated ? height : width, rotated ? width : height,
-                                        out var rect))
+                                        box, out var rect))
                                     continue;
 
                                 pageDescriptions.Add(new DescriptionZone { Zone = desc, Rect = rect });
@@ -753,7 +753,7 @@ namespace Brateria.Enterprise.Activities.Redaction.Engines
 
             while (true)
             {
-                var font = new foxit.common.Font(foxit.common.Font.StandardID.e_StdIDHelvetica);
+                using var font = new foxit.common.Font(foxit.common.Font.StandardID.e_StdIDHelvetica);
 
                 textState.font_size = size;
                 textState.font = font;
@@ -928,7 +928,7 @@ namespace Brateria.Enterprise.Activities.Redaction.Engines
 
         /// <summary>
         /// Rejects non-finite coordinates and non-positive page sizes, orders the corners and
-        /// clamps them to the page, then rejects anything thinner than MinimumRectSize, such as a
+        /// clamps them to the page from the box origin, then rejects anything thinner than MinimumRectSize, such as a
         /// zone lying wholly off the page.
         /// </summary>
         private static bool TryCreatePageRectangle(
@@ -938,6 +938,7 @@ namespace Brateria.Enterprise.Activities.Redaction.Engines
             double top,
             float pageWidth,
             float pageHeight,
+            foxit.common.fxcrt.RectF box,
             out foxit.common.fxcrt.RectF rect)
         {
             rect = null;
@@ -955,10 +956,10 @@ namespace Brateria.Enterprise.Activities.Redaction.Engines
             var normalizedBottom = Math.Min(bottom, top);
             var normalizedTop = Math.Max(bottom, top);
 
-            normalizedLeft = Math.Clamp(normalizedLeft, 0, pageWidth);
-            normalizedRight = Math.Clamp(normalizedRight, 0, pageWidth);
-            normalizedBottom = Math.Clamp(normalizedBottom, 0, pageHeight);
-            normalizedTop = Math.Clamp(normalizedTop, 0, pageHeight);
+            normalizedLeft = Math.Clamp(normalizedLeft, box.left, box.left + pageWidth);
+            normalizedRight = Math.Clamp(normalizedRight, box.left, box.left + pageWidth);
+            normalizedBottom = Math.Clamp(normalizedBottom, box.bottom, box.bottom + pageHeight);
+            normalizedTop = Math.Clamp(normalizedTop, box.bottom, box.bottom + pageHeight);
 
             if (normalizedRight - normalizedLeft < MinimumRectSize
                 || normalizedTop - normalizedBottom < MinimumRectSize)
