@@ -695,13 +695,13 @@ namespace CEActRedaction
 
             if (maxCpuUsage > 0)
             {
-                var cpu = new PerformanceCounter("Processor", "% Processor Time", "_Total");
+                using var cpu = new PerformanceCounter("Processor", "% Processor Time", "_Total");
                 var hits = 0;
                 var cpuInUse = (int)cpu.NextValue();
-                // A reading of 0 keeps waiting, so the first sample of a fresh counter, which is
-                // usually 0, never starts work on its own. This wait has no limit; only a lower
-                // reading or cancellation ends it.
-                while (cpuInUse == 0 || cpuInUse > maxCpuUsage)
+                // The first sample of a fresh counter is usually 0, so a first reading of 0 waits
+                // for one more sample; after that 0 is a real reading. This wait has no limit;
+                // only a lower reading or cancellation ends it.
+                while ((cpuInUse == 0 && hits == 0) || cpuInUse > maxCpuUsage)
                 {
                     if (hits++ == 0)
                     {
@@ -723,7 +723,7 @@ namespace CEActRedaction
             {
                 var gcInfo = GC.GetGCMemoryInfo();
                 var totalMb = gcInfo.TotalAvailableMemoryBytes / (1024d * 1024d);
-                var avail = new PerformanceCounter("Memory", "Available MBytes");
+                using var avail = new PerformanceCounter("Memory", "Available MBytes");
                 var hits = 0;
                 // Percent of GC-visible memory in use. Example: 16384 MB total with 4096 MB
                 // available gives 75.
@@ -1459,6 +1459,14 @@ namespace CEActRedaction
             int searchIndex = 0;
             while ((searchIndex = text.IndexOf("stream", searchIndex, StringComparison.Ordinal)) >= 0)
             {
+                // The "stream" inside "endstream" still has the dictionary of the stream it ends
+                // in its window, so it is passed over.
+                if (text.AsSpan(0, searchIndex).EndsWith("end", StringComparison.Ordinal))
+                {
+                    searchIndex += "stream".Length;
+                    continue;
+                }
+
                 // The stream dictionary is taken as the 500 characters before the keyword. A
                 // longer dictionary is cut off, and the end of a preceding object can fall inside
                 // the window.
