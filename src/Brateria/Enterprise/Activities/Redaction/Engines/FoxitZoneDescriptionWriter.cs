@@ -928,8 +928,8 @@ namespace Brateria.Enterprise.Activities.Redaction.Engines
 
         /// <summary>
         /// Rejects non-finite coordinates and non-positive page sizes, orders the corners and
-        /// clamps them to the page from the box origin, then rejects anything thinner than MinimumRectSize, such as a
-        /// zone lying wholly off the page.
+        /// clamps them to the page from the box origin, then rejects anything thinner than
+        /// MinimumRectSize, such as a zone lying wholly off the page.
         /// </summary>
         private static bool TryCreatePageRectangle(
             double left,
