@@ -98,9 +98,9 @@ namespace CEActRedaction
                 // names before any output replaces them.
                 PrepareInputDocuments(docProcess, settings, sourceColorModes, ignoreErrorDocuments);
 
-                // Despite its name, this set holds the documents completed on the whole-document
-                // path; only those get PDF/UA verification after the post-export updates.
-                var fallbackDocuments = new HashSet<WorkflowDocument>();
+                // Only the documents completed on the whole-document path get PDF/UA verification
+                // after the post-export updates.
+                var wholeDocumentOutputs = new HashSet<WorkflowDocument>();
                 // Documents ignored during preparation take no further part.
                 var documents = docProcess.CurrentExportDocuments.Where(p => p.DocumentState.State != DocumentState.DocumentStates.Ignored).ToList();
                 var triggeredFallbackDocuments = GetFallbackTriggerDocuments(documents, settings);
@@ -126,7 +126,7 @@ namespace CEActRedaction
                         ProcessWholeDocumentWithAbbyy(docProcess, wholeDocumentCandidates, settings, sourceColorModes);
                         foreach (var doc in wholeDocumentCandidates)
                         {
-                            fallbackDocuments.Add(doc);
+                            wholeDocumentOutputs.Add(doc);
                         }
                     }
                     catch (Exception ex)
@@ -169,7 +169,7 @@ namespace CEActRedaction
                             // OCR scrub, PDF updates and output flags run in this order. A
                             // document whose updates throw is never flagged as redaction output.
                             ScrubOcrResultsInRemovalZones(doc);
-                            ApplyPostExportPdfUpdates(doc, settings, fallbackDocuments.Contains(doc));
+                            ApplyPostExportPdfUpdates(doc, settings, wholeDocumentOutputs.Contains(doc));
                             MarkRedactionOutput(doc);
                         }
                         catch (Exception ex)
@@ -300,8 +300,8 @@ namespace CEActRedaction
                 if (byteLength >= threshold)
                 {
                     // Rounded up for the message: 52,428,801 bytes is reported as 51201 KB.
-                    var kylobytes = Math.Ceiling(byteLength / 1024d);
-                    reasons.Add($"file size {kylobytes:0} KB >= {settings.FallBackTriggerFileSize} KB");
+                    var kilobytes = Math.Ceiling(byteLength / 1024d);
+                    reasons.Add($"file size {kilobytes:0} KB >= {settings.FallBackTriggerFileSize} KB");
                 }
             }
 
@@ -1185,11 +1185,11 @@ namespace CEActRedaction
                 var dpi = Math.Max(1, image.XResolution);
                 // Integer division truncates each side to whole inches before they are multiplied,
                 // and only XResolution is used for both sides.
-                var pixels = (image.Width / dpi) * (image.Height / dpi);
+                var squareInches = (image.Width / dpi) * (image.Height / dpi);
                 // Each page costs its area divided by 97, never less than 1. Example: 2480x3508 px
                 // at 300 dpi gives 8*11 = 88, so 1. 9000x12000 px at 300 dpi gives 30*40 = 1200,
                 // so 12.
-                total += Math.Max(pixels / 97, 1);
+                total += Math.Max(squareInches / 97, 1);
                 pages++;
             }
 
