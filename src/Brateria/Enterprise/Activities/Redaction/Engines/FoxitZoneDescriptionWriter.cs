@@ -293,26 +293,24 @@ namespace Brateria.Enterprise.Activities.Redaction.Engines
         /// </summary>
         private static void MarkFlattenedRectangleAsArtifact(foxit.pdf.PDFPage page, foxit.common.fxcrt.RectF rect)
         {
-            var object_ = page.GetGraphicsObjectAtRectangle(rect,
+            var graphicsObject = page.GetGraphicsObjectAtRectangle(rect,
                 foxit.pdf.graphics.GraphicsObject.Type.e_FormXObject);
 
-            var FormXObject = object_ != null
-                ? object_.GetFormXObject()
-                : null;
+            var formXObject = graphicsObject?.GetFormXObject();
 
-            if (FormXObject != null)
+            if (formXObject != null)
             {
-                MarkAsArtifact(FormXObject);
+                MarkAsArtifact(formXObject);
                 page.GenerateContent();
                 return;
             }
 
-            object_ = page.GetGraphicsObjectAtRectangle(rect,
+            graphicsObject = page.GetGraphicsObjectAtRectangle(rect,
                 foxit.pdf.graphics.GraphicsObject.Type.e_Path);
 
-            if (object_ != null)
+            if (graphicsObject != null)
             {
-                MarkAsArtifact(object_);
+                MarkAsArtifact(graphicsObject);
                 page.GenerateContent();
             }
         }
@@ -746,9 +744,10 @@ namespace Brateria.Enterprise.Activities.Redaction.Engines
 
             // Shrinks from 6 by whole points until the text fits, stopping at 1 even if it still
             // overflows. Width gets slack of 6 minus the size, so at size 4 the text may be 2
-            // units wider than the box. six records the text height at size 6 for later placement.
+            // units wider than the box. fontHeightSix records the text height at size 6 for later
+            // placement.
             var size = 6f;
-            var six = 0f;
+            var fontHeightSix = 0f;
             var fontHeight = 0f;
 
             while (true)
@@ -767,7 +766,7 @@ namespace Brateria.Enterprise.Activities.Redaction.Engines
 
                 // The loop always starts at 6, so this is set on the first pass.
                 if (size == 6f)
-                    six = fontHeight;
+                    fontHeightSix = fontHeight;
 
                 if ((fontHeight <= rectHeight && fontWidth <= rectWidth + Math.Max(0, 6f - size)) || size <= 1f)
                     break;
@@ -776,7 +775,7 @@ namespace Brateria.Enterprise.Activities.Redaction.Engines
             }
 
             page.InsertGraphicsObject(position, textObject);
-            TransformTextObject(page, textObject, left, bottom, right, top, size, fontHeight, six);
+            TransformTextObject(page, textObject, left, bottom, right, top, size, fontHeight, fontHeightSix);
             MarkAsArtifact(textObject);
             page.GenerateContent();
         }
@@ -887,8 +886,6 @@ namespace Brateria.Enterprise.Activities.Redaction.Engines
             bottom = 0;
             right = 0;
             top = 0;
-            var boxLeft = box.left;
-            var boxBottom = box.bottom;
 
             switch (rotation)
             {
@@ -920,10 +917,10 @@ namespace Brateria.Enterprise.Activities.Redaction.Engines
 
             // The crop or media box origin need not be at zero, so the coordinates are shifted
             // onto it.
-            left += boxLeft;
-            bottom += boxBottom;
-            right += boxLeft;
-            top += boxBottom;
+            left += box.left;
+            bottom += box.bottom;
+            right += box.left;
+            top += box.bottom;
         }
 
         /// <summary>
